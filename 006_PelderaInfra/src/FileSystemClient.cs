@@ -133,9 +133,7 @@ public sealed class FileSystemClient : IStorageServiceClient
             throw new ArgumentOutOfRangeException(nameof(uploadUrl),
                 $"Cannot process {uploadUrl} value's scheme: {uri.Scheme}, only file system paths are supported");
 
-        // The full URL string, not the local path, is converted, so the working folder prefix may
-        // not match.
-        return GetFileAsync(GetRelativePath(uploadUrl), cancellationToken);
+        return GetFileAsync(GetRelativePath(uri.LocalPath), cancellationToken);
     }
 
     public async Task<bool>

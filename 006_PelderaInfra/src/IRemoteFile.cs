@@ -1,0 +1,10 @@
+using System.IO;
+
+namespace Peldera.Infra;
+
+public interface IRemoteFile
+{
+    Stream Stream { get; }
+
+    string RelativeFilePath { get; }
+}
