@@ -7,7 +7,7 @@ public sealed class DictionaryOrArrayConverter<T> : CustomDeserializerConverter
 {    
     public override bool CanConvert(Type objectType)
     {
-        return objectType == typeof(List<T>);
+        return objectType == typeof(T);
     }
 
     public override object? ReadJson(JsonReader reader, Type? objectType, object? existingValue, JsonSerializer serializer)
