@@ -260,8 +260,7 @@ public static class ApmExtensions
     public static Task<T?> CaptureTransaction<T>(this IExtendedLogger logger, string name, Func<Task<T>> func,
         string type = "CustomTransaction", TraceContext? tracingContext = null)
     {
-        // The tracing context is not passed on here, so this overload always starts a new trace.
-        return logger.CaptureTransactionAsync<T>(name, func, type);
+        return logger.CaptureTransactionAsync<T>(name, func, type, tracingContext);
     }
     
     public static Task<T?> CaptureTransactionAsync<T>(this IExtendedLogger logger, string name, Func<Task<T>> func,
