@@ -1,0 +1,7 @@
+namespace Peldera.Collectors.Storage.Abstractions
+{
+    public interface IClientFactory<out T>
+    {
+        T CreateClient();
+    }
+}
