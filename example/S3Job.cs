@@ -11,7 +11,7 @@ namespace Peldera.Example;
 
 /// <summary>
 /// s3 &lt;bucket&gt; &lt;file&gt; [copy-bucket] [url]: the S3 storage and cache services of Peldera.Collectors.Storage
-/// against the service the S3_* settings name.
+/// against the service that S3_SERVICE_URL and the AWS_* settings name.
 /// </summary>
 public static class S3Job
 {

@@ -10,6 +10,7 @@ namespace Peldera.Collectors.Storage.Abstractions
         [ConfigurationOptions(Alias = "S3_CACHE_FOLDER", DefaultValue = "cache")]
         string S3CacheFolder { get; set; }
 
+        [ConfigurationOptions(Alias = "S3_CACHE_SERVICE_NAME")]
         string ServiceName { get; set; }
 
         /// <summary>
