@@ -7,6 +7,7 @@ var jobs = new Dictionary<string, Func<string[], Task>>
     ["json"] = JsonJob.RunAsync,
     ["apm"] = ApmJob.RunAsync,
     ["distributed"] = DistributedJob.RunAsync,
+    ["s3"] = S3Job.RunAsync,
 };
 
 if (args.Length == 0 || !jobs.TryGetValue(args[0], out var job))
