@@ -8,6 +8,7 @@ var jobs = new Dictionary<string, Func<string[], Task>>
     ["apm"] = ApmJob.RunAsync,
     ["distributed"] = DistributedJob.RunAsync,
     ["s3"] = S3Job.RunAsync,
+    ["kafka"] = KafkaJob.RunAsync,
 };
 
 if (args.Length == 0 || !jobs.TryGetValue(args[0], out var job))
