@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Infrastructure.CrossCuttingLogger;
+
+public interface ICancellationTokenProvider
+{
+    CancellationTokenContext GetScanCancellationToken();
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Infrastructure.FeatureFlags;
+
+public interface IFeatureFlagsProvider
+{
+    IFeatureFlags GetFeatureFlags();
+}
