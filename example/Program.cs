@@ -5,6 +5,7 @@ var jobs = new Dictionary<string, Func<string[], Task>>
 {
     ["infra"] = InfraJob.RunAsync,
     ["json"] = JsonJob.RunAsync,
+    ["gradle"] = GradleJob.RunAsync,
 };
 
 if (args.Length == 0 || !jobs.TryGetValue(args[0], out var job))

@@ -35,4 +35,6 @@ public static class StringExtensions
 public static class EnumerableExtensions
 {
     public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T>? source) => source ?? Enumerable.Empty<T>();
+
+    public static bool IsNullOrEmpty<T>(this IEnumerable<T>? source) => source is null || !source.Any();
 }

@@ -23,8 +23,9 @@ public class TextTreeDependencyResolverTests
     ];
 
     internal static Dictionary<string, (bool Direct, string Children)> Tree(DependencyResolutionResult result) =>
-        result.Dependencies.Values.ToDictionary(n => n.Dependency.Name,
-            n => (n.Dependency.IsDirect, string.Join(",", n.Children.Select(c => result.Dependencies[c].Dependency.Name))));
+        result.Dependencies.Values.ToDictionary(Key, n => (n.Dependency.IsDirect, string.Join(",", n.Children.Select(c => Key(result.Dependencies[c])))));
+
+    private static string Key(DependencyNode node) => $"{node.Dependency.Name}:{node.Dependency.Version}";
 
     [Fact]
     public void Rows_become_direct_and_child_dependencies_with_repeats_merged_and_ignored_subtrees_dropped()
@@ -36,12 +37,12 @@ public class TextTreeDependencyResolverTests
 
         var tree = Tree(service.EndDependencyResolution());
 
-        Assert.Equal(["a", "b", "c", "d", "e"], tree.Keys.Order());
-        Assert.Equal((true, "b,d"), tree["a"]);
-        Assert.Equal((false, "c"), tree["b"]);
-        Assert.Equal((true, ""), tree["c"]);
-        Assert.Equal((false, ""), tree["d"]);
-        Assert.Equal((true, "b"), tree["e"]);
+        Assert.Equal(["a:1", "b:1", "c:1", "d:1", "e:1"], tree.Keys.Order());
+        Assert.Equal((true, "b:1,d:1"), tree["a:1"]);
+        Assert.Equal((false, "c:1"), tree["b:1"]);
+        Assert.Equal((true, ""), tree["c:1"]);
+        Assert.Equal((false, ""), tree["d:1"]);
+        Assert.Equal((true, "b:1"), tree["e:1"]);
     }
 
     [Fact]

@@ -1,0 +1,4 @@
+namespace Peldera.SourceResolver.Gradle.Models
+{
+    public record GradleInstallationStatus(bool GradleInstalled, bool GradleWrapperInstalled);
+}
