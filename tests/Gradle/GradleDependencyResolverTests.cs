@@ -80,22 +80,22 @@ public class GradleDependencyResolverTests : IDisposable
     [Fact]
     public async Task Resolves_root_and_module_trees_and_rewrites_left_shift_tasks()
     {
-        Write("build.gradle", Repositories + """
+        var build = Write("build.gradle", Repositories + """
             allprojects { apply plugin: 'java' }
             dependencies { compile 't:a:1.0'; compile 't:b:2.0'; compile project(':lib') }
             task hello(type: Exec) << {
                 println "hi ${name}"
             }
             """);
-        Write("lib/build.gradle", "dependencies { compile 't:a:1.0' }");
+        Write("lib/build.gradle", "dependencies { compile 't:a:1.0'; testCompile 't:missing:9' }");
 
         var results = await Resolve(partialResults: false, mavenTemplate: false);
 
-        Assert.Equal([("build.gradle", DependencyResolverStatus.Success), ("lib/build.gradle", DependencyResolverStatus.Success)],
+        Assert.Equal([("build.gradle", DependencyResolverStatus.Success), ("lib/build.gradle", DependencyResolverStatus.PartialResult)],
             results.Select(r => (r.PackageManagerFile, r.DependencyResolverStatus)));
         Assert.Equal(new() { ["a:1.0"] = (true, "b:2.0"), ["b:2.0"] = (true, "") }, Tree(results[0]));
-        Assert.Equal(new() { ["a:1.0"] = (true, "b:1.0"), ["b:1.0"] = (false, "") }, Tree(results[1]));
-        Assert.EndsWith("""
+        Assert.Equal(new() { ["a:1.0"] = (true, "b:1.0"), ["b:1.0"] = (false, ""), ["missing:9"] = (true, "") }, Tree(results[1]));
+        Assert.Equal(build[..build.IndexOf("task")] + """
             task hello(type: Exec) { doLast {
                 println "hi ${name}"
             } }
