@@ -9,6 +9,7 @@ var jobs = new Dictionary<string, Func<string[], Task>>
     ["distributed"] = DistributedJob.RunAsync,
     ["s3"] = S3Job.RunAsync,
     ["kafka"] = KafkaJob.RunAsync,
+    ["gradle"] = GradleJob.RunAsync,
 };
 
 if (args.Length == 0 || !jobs.TryGetValue(args[0], out var job))
