@@ -92,7 +92,7 @@ public class DistributedTests
     [Fact]
     public async Task HealthChecks_HealthyWithRedis_TheirFailureStatusesAtAClosedPort()
     {
-        using var _ = new Env("RedisCacheUseStreamsConfiguration", "true", "RedisConnectTimeout", "500", "RedisCommandsTimeout", "500");
+        using var _ = new Env("RedisCacheUseStreamsConfiguration", "true");
         await using (var up = Build())
             Assert.Equal("Redis: Healthy, RedisCache: Healthy", await CheckAsync(up));
 
