@@ -82,8 +82,8 @@ namespace Peldera.SourceResolver.Gradle
             Ensure.NotNullOrWhitespace(nameof(baseDirectory), baseDirectory);
             Ensure.NotNullOrWhitespace(nameof(relativeFilePath), relativeFilePath);
             Ensure.That($"Must be of type {typeof(GradleResolveOptions)}", resolveOptions is GradleResolveOptions);
-            // Maps full file path to original content; TryToFallback writes every entry back when
-            // it finishes, so anything added here gets restored.
+            // Maps full file path to original content; every entry is written back when the
+            // resolution ends, so anything added here gets restored.
             var originalContentOfFiles = new Dictionary<string, string>();
             var buildFilePath = _fileSystem.Path.Combine(baseDirectory, relativeFilePath);
             // The original build file must be captured before it is rewritten below, or its
@@ -111,6 +111,7 @@ namespace Peldera.SourceResolver.Gradle
             if (!installationStatus.GradleInstalled && !installationStatus.GradleWrapperInstalled)
             {
                 _logger.Error("Gradle package manager is not installed");
+                await RestoreFiles(originalContentOfFiles);
                 return _dependencyResolutionService.EndDependencyResolution().ToArray();
             }
 
@@ -135,6 +136,10 @@ namespace Peldera.SourceResolver.Gradle
                 _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.IncompleteExecution);
                 _dependencyResolutionService.SetMessage("GradleDependencyResolver failed - " + ex.Message);
                 return _dependencyResolutionService.EndDependencyResolution().ToArray();
+            }
+            finally
+            {
+                await RestoreFiles(originalContentOfFiles);
             }
         }
 
@@ -248,9 +253,8 @@ namespace Peldera.SourceResolver.Gradle
             {
                 // Module and properties files are captured before the fallback generator
                 // overwrites them, so the finally block below can restore them.
-                await Task.WhenAll(
-                    KeepModuleFiles(originalContentOfFiles, projectDirectory, resolveOptions.Modules),
-                    KeepPropertiesFile(originalContentOfFiles, projectDirectory));
+                await KeepModuleFiles(originalContentOfFiles, projectDirectory, resolveOptions.Modules);
+                await KeepPropertiesFile(originalContentOfFiles, projectDirectory);
                 var results = new List<DependencyResolutionResult>();
                 // The Maven path is skipped for Android projects even when the flag is on; they
                 // use the generated Gradle project instead.
@@ -313,6 +317,9 @@ namespace Peldera.SourceResolver.Gradle
             result.PackageManagerFile = manifestFile;
             result.ResolvingModuleType = ResolvingModuleType.Gradle;
         }
+
+        private Task RestoreFiles(IDictionary<string, string> originalContentOfFiles) =>
+            Task.WhenAll(originalContentOfFiles.Select(file => _fileSystem.WriteFileAsync(file.Key, file.Value, _cancellationToken.CombinedCancellationToken)));
 
         private async Task ChangeTasksToUseDoLast(string path, string fileContent)
         {

@@ -8,6 +8,7 @@ using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Logger;
 using Peldera.SourceResolver.Gradle;
 using Peldera.SourceResolver.Gradle.Models;
+using Peldera.SourceResolver.Gradle.PreProcessors;
 using Peldera.SourceResolver.Infrastructure.CrossCuttingLogger;
 using Peldera.SourceResolver.Infrastructure.FeatureFlags;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
@@ -78,7 +79,7 @@ public class GradleDependencyResolverTests : IDisposable
     }
 
     [Fact]
-    public async Task Resolves_root_and_module_trees_and_rewrites_left_shift_tasks()
+    public async Task Resolves_root_and_module_trees_and_restores_the_build_file_its_left_shift_rewrite_changed()
     {
         var build = Write("build.gradle", Repositories + """
             allprojects { apply plugin: 'java' }
@@ -99,18 +100,20 @@ public class GradleDependencyResolverTests : IDisposable
             task hello(type: Exec) { doLast {
                 println "hi ${name}"
             } }
-            """, Read("build.gradle"));
+            """, new DeprecatedMethodsPreProcessor().PreProcess(build));
+        Assert.Equal(build, Read("build.gradle"));
     }
 
     [Fact]
     public async Task Without_gradle_or_wrapper_nothing_is_resolved()
     {
-        Write("build.gradle", Repositories);
+        var build = Write("build.gradle", Repositories + "task x << { }");
 
         var result = Assert.Single(await Resolve(partialResults: true, mavenTemplate: false, new() { ["PATH"] = _dir }));
 
         Assert.Equal(("build.gradle", DependencyResolverStatus.NoDependenciesFound), (result.PackageManagerFile, result.DependencyResolverStatus));
         Assert.Empty(result.Dependencies);
+        Assert.Equal(build, Read("build.gradle"));
     }
 
     [Fact]
