@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Peldera.Collectors.Converters.JsonConverters;
 
 namespace Peldera.Tests.Collectors;
@@ -60,7 +61,7 @@ public class JsonConverterTests
         {
           "a": { "b": [{ "name": "x" }, { "name": "y" }], "count": 4, "missing": null },
           "tags": "solo", "nested": [[1, 2], [3]], "empty": [], "map": { "k": 1 },
-          "versions": ["2.0", "1.0"], "plain": "true", "grand": { "child": "v", "key": "default" },
+          "versions": ["2.0", "1.0"], "plain": "true", "grand": { "param1": { "child": "v", "key": "default" } },
           "list": [1, 2], "typed": [[{ "k": "v" }, "type"], []]
         }
         """;
@@ -83,6 +84,17 @@ public class JsonConverterTests
         Assert.Equal("v", target.Grandchild);
         Assert.Null(target.NotADictionary);
         Assert.Equal("v", Assert.Single(target.Values!)["k"]);
+    }
+
+    [Fact]
+    public void LeavesTheCallersConvertersInPlace()
+    {
+        var settings = new JsonSerializerSettings { Converters = { new IsoDateTimeConverter { DateTimeFormat = "dd.MM.yyyy" } } };
+
+        var (target, date) = JsonConvert.DeserializeObject<(Target, DateTime)>($$"""{ "Item1": {{Json}}, "Item2": "13.12.2026" }""", settings);
+
+        Assert.Equal("y", target.Name);
+        Assert.Equal(new DateTime(2026, 12, 13), date);
     }
 
     [Fact]

@@ -61,11 +61,12 @@ public sealed class ClassJsonPathDeserializer : CustomDeserializerConverter
         if (jsonConverterAttribute == null)
         {
             // No Converter, just serialize the contents
+            var converters = serializer.Converters.ToList();
             serializer.Converters.Clear();
             // Clearing the shared serializer's converter list keeps this converter from being
-            // re-entered for nested values, but it also removes every converter for the rest of
-            // this serializer's use.
+            // re-entered for nested values; the caller's converters are put back afterwards.
             targetJsonValue = jsonToken.ToObject(objectProperty.PropertyType, serializer);
+            converters.ForEach(serializer.Converters.Add);
         }
         else
         {

@@ -15,6 +15,6 @@ public sealed class GetChildOfChildValueOfDictionaryDeserializer : CustomDeseria
         JToken jObject = JToken.Load(reader);
         // Takes the first child of the first child as text, e.g. {"a":{"b":"x"}} gives "x";
         // returns null when either level is empty.
-        return jObject.First?.First?.ToString();
+        return jObject.First?.First?.First?.First?.ToString();
     }
 }
