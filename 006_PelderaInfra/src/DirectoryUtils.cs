@@ -38,8 +38,8 @@ public static class DirectoryUtils
         string rootNormalized = NormalizePath(rootDirectory);
         string pathNormalized = NormalizePath(filePath);
 
-        int index = pathNormalized.IndexOf(rootNormalized, StringComparison.InvariantCultureIgnoreCase);
-        // Root must be a prefix of the path, compared case-insensitively, or this fails.
+        int index = (pathNormalized + "/").IndexOf(rootNormalized.TrimEnd('/') + "/", StringComparison.InvariantCultureIgnoreCase);
+        // Root must be a whole-folder prefix of the path, compared case-insensitively, or this fails.
         Ensure.That($"{nameof(rootDirectory)} must be at the start of {nameof(filePath)}", index == 0);
 
         return pathNormalized.Substring(rootNormalized.Length).TrimStart('/');

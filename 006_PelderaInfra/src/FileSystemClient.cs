@@ -84,6 +84,7 @@ public sealed class FileSystemClient : IStorageServiceClient
         {
             using FileStream dest = GetWritableFileStream(CreatePath(GetFullPath(relativePath)));
             await content.CopyToAsync(dest);
+            dest.SetLength(dest.Position);
         }
     }
 
@@ -142,10 +143,10 @@ public sealed class FileSystemClient : IStorageServiceClient
     {
         Ensure.NotNullOrWhitespace(nameof(relativePath), relativePath);
 
-        // The source stream is not disposed after the copy.
         Maybe<Stream> stream = await GetFileStreamAsync(relativePath, cancellationToken);
         if (stream.HasValue)
-            await UploadFileAsync(stream.Value, destRelativePath, overwrite, cancellationToken);
+            await using (stream.Value)
+                await UploadFileAsync(stream.Value, destRelativePath, overwrite, cancellationToken);
 
         return true;
     }
@@ -169,7 +170,7 @@ public sealed class FileSystemClient : IStorageServiceClient
     {
         // Skips the separator after the working directory; paths outside it are returned
         // unchanged.
-        return fullPath.IndexOf(_workingDirectory, StringComparison.InvariantCultureIgnoreCase) != 0
+        return fullPath.IndexOf(_workingDirectory + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase) != 0
             ? fullPath
             : fullPath.Remove(0, _workingDirectory.Length + 1);
     }

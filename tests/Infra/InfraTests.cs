@@ -23,6 +23,10 @@ public sealed class FileSystemClientTests : IDisposable
             Assert.Equal("first", await new StreamReader(stream).ReadToEndAsync());
 
         await client.CopyFileAsync("a/b/two.txt", "c/two.txt");
+        // The copy released its source, and an overwrite keeps none of the longer old content.
+        new FileStream(Path.Combine(_folder, "a/b/two.txt"), FileMode.Open, FileAccess.Write, FileShare.None).Dispose();
+        await client.UploadFileAsync(new MemoryStream("2nd"u8.ToArray()), "a/b/two.txt", overwrite: true);
+        Assert.Equal("2nd", File.ReadAllText(Path.Combine(_folder, "a/b/two.txt")));
         var found = await client.GetUploadedFileAsync(new Uri(Path.Combine(_folder, "c/two.txt")).AbsoluteUri);
         using (var file = (RemoteFileSystemFile)found.Value)
         {
