@@ -27,6 +27,20 @@ public sealed class KafkaMessagingTests(KafkaFixture kafka) : IClassFixture<Kafk
     }
 
     [Fact]
+    public async Task Producer_resends_once_on_a_new_client_then_throws_and_throws_a_cancellation()
+    {
+        var given = new ProducerBuilder<Null, string>(new ProducerConfig { BootstrapServers = kafka.Connection.KafkaBootstrapServers }).Build();
+        using var producer = new KafkaMessageProducer(kafka.Connection, kafka.ProducerConfiguration, given, kafka.Logger, new CorrelationManager(kafka.ProducerConfiguration));
+
+        // A topic name over librdkafka's 512 characters fails every produce at once.
+        var error = await Assert.ThrowsAsync<ProduceException<Null, string>>(() => producer.SendMessageAsync(new string('t', 600), new Message(Guid.NewGuid(), 1)));
+
+        Assert.Equal(ErrorCode.Local_InvalidArg, error.Error.Code);
+        Assert.Throws<ObjectDisposedException>(() => given.Flush(TimeSpan.Zero));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => producer.SendMessageAsync(KafkaFixture.NewName(), new Message(Guid.NewGuid(), 1), new CancellationToken(true)));
+    }
+
+    [Fact]
     public async Task Builder_sends_object_and_bucket_messages_with_topic_target_and_correlation()
     {
         var topic = KafkaFixture.NewName();

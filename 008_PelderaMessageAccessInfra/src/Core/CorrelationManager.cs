@@ -132,9 +132,7 @@ namespace Peldera.MessageAccessInfra.Core
         {
             Ensure.NotNull(nameof(text), text);
 
-            // ASCII turns each non-ASCII char into '?', so texts differing only in those chars
-            // hash the same.
-            return Sha512(Encoding.ASCII.GetBytes(text));
+            return Sha512(Encoding.UTF8.GetBytes(text));
         }
     }
 }

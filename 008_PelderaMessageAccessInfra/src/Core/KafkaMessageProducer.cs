@@ -81,12 +81,13 @@ namespace Peldera.MessageAccessInfra.Core
 
         /// <summary>
         /// Builds a new producer under the same lock used by sends, so a send never sees a
-        /// half-replaced instance; the old producer is not disposed here.
+        /// half-replaced instance; the old producer is disposed first.
         /// </summary>
         private void ConnectToKafka()
         {
             lock (_lockObject)
             {
+                _producer?.Dispose();
                 _producer = new ProducerBuilder<Null, string>(_producerConfig).Build();
             }
         }
@@ -106,7 +107,8 @@ namespace Peldera.MessageAccessInfra.Core
 
         private async Task ProcessMessageAsync(string           topic,
                                                Message          message,
-                                               CancellationToken cancellationToken = default)
+                                               CancellationToken cancellationToken = default,
+                                               bool             isResend = false)
         {
             Ensure.NotNullOrWhitespace(nameof(topic), topic);
             Ensure.NotNull(nameof(message), message);
@@ -163,24 +165,24 @@ namespace Peldera.MessageAccessInfra.Core
                                   SentFrom = sentFrom
                               });
             }
-            catch (ProduceException<Null, string> e)
+            catch (ProduceException<Null, string> e) when (!isResend)
             {
-                // Other produce errors rebuild the producer and resend with no retry limit, so a
-                // lasting fault recurses until it succeeds or throws something else.
+                // Other produce errors rebuild the producer and resend once; a second failure is
+                // thrown to the caller.
                 _logger.Error("Unhandled exception while sending message.",
                               e,
                               null);
                 ConnectToKafka();
                 _logger.Info("Reconnected to Kafka, resending message");
-                await SendMessageAsync(topic, message, cancellationToken);
+                await ProcessMessageAsync(topic, message, cancellationToken, isResend: true);
             }
             catch (Exception e)
             {
-                // Any other exception, including cancellation, is logged and swallowed; the caller
-                // sees success.
+                // Any other exception, including cancellation, is logged and thrown to the caller.
                 _logger.Error("Unhandled exception while sending message.",
                               e,
                               null);
+                throw;
             }
         }
         public void Dispose()

@@ -190,6 +190,7 @@ namespace Peldera.MessageAccessInfra.Core
 
         public void Dispose()
         {
+            _consumer?.Close();
             _consumer?.Dispose();
         }
 
