@@ -84,7 +84,7 @@ namespace Peldera.Collectors.Storage
                     BucketName = bucket,
                     Key = GetPath(key)
                 };
-                GetObjectResponse response = await this._amazonS3Client.GetObjectAsync(request, cancellationToken);
+                using GetObjectResponse response = await this._amazonS3Client.GetObjectAsync(request, cancellationToken);
                 // A non-OK status throws inside the try, so the catch below wraps it again and the
                 // caller sees a GetError whose inner exception is also a GetError.
                 return response.HttpStatusCode == HttpStatusCode.OK
@@ -230,9 +230,10 @@ namespace Peldera.Collectors.Storage
                     await _amazonS3Client.PutLifecycleConfigurationAsync(addLifecycleRuleRequest);
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // we can continue because this doesn't mean that we couldn't cache.
+                _logger.Warning($"The cache lifecycle rule could not be set on the bucket {bucket}", ex);
             }
         }
 
@@ -264,7 +265,6 @@ namespace Peldera.Collectors.Storage
                 },
                 NoncurrentVersionExpiration = new LifecycleRuleNoncurrentVersionExpiration()
                 {
-                    NewerNoncurrentVersions = 0,
                     NoncurrentDays = 1
                 }
             };

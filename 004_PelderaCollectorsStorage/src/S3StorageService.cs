@@ -487,10 +487,10 @@ namespace Peldera.Collectors.Storage
             }
             catch (System.Net.Http.HttpRequestException httpRequestException)
             {
-                // Network failures are logged at debug level and treated as "not found".
+                // Network failures are logged at debug level and thrown, not treated as "not found".
                 _logger.Debug(string.Format(MessageError, $"[{nameof(relativePath)}={relativePath}]"), httpRequestException);
 
-                return null;
+                throw new S3StorageServiceException(S3StorageServiceError.AmazonS3Error, string.Format(MessageError, nameof(GetObjectMetadataAsync)), httpRequestException);
             }
             catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
