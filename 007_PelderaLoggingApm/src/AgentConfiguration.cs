@@ -57,12 +57,12 @@ public class AgentConfiguration : IConfiguration
         ServiceVersion = configuration.Version;
         SecretToken = configuration.ApmSecretToken;
         TransactionSampleRate = configuration.ApmTransactionSampleRate;
-        // One matcher built from a comma-separated pattern list that skips health, heartbeat and
+        // One matcher per pattern of a comma-separated list that skips health, heartbeat and
         // static-file requests.
         TransactionIgnoreUrls =
         [
-            WildcardMatcher.ValueOf(
-                "/VAADIN/*, /heartbeat*, /favicon.ico, *.js, *.css, *.jpg, *.jpeg, *.png, *.gif, *.webp, *.svg, *.woff, *.woff2, /health"),
+            .. "/VAADIN/*, /heartbeat*, /favicon.ico, *.js, *.css, *.jpg, *.jpeg, *.png, *.gif, *.webp, *.svg, *.woff, *.woff2, /health"
+                .Split(", ").Select(WildcardMatcher.ValueOf),
         ];
         // Converts seconds to milliseconds, e.g. 30 becomes 30000.
         MetricsIntervalInMilliseconds = TimeSpan.FromSeconds(configuration.ApmMetricsIntervalInSeconds).TotalMilliseconds;

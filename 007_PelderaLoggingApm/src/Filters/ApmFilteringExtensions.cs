@@ -36,10 +36,10 @@ public static class ApmFilteringExtensions
         
     public static IServiceCollection AddApmSampleRateUrlFilter(this IServiceCollection services, string path, int sampleRate)
     {
-        // Next(100) gives 0 to 99, and the check uses <=, so a rate of 10 keeps 11 in 100 matching
-        // transactions, while 0 still keeps about 1 in 100.
+        // Next(100) gives 0 to 99, so a rate of 10 keeps 10 in 100 matching transactions, and 0
+        // keeps none.
         services.AddApmFilter(transaction => transaction.Name.Contains(path, StringComparison.CurrentCultureIgnoreCase)
-            ? Random.Shared.Next(100) <= sampleRate ? transaction : null
+            ? Random.Shared.Next(100) < sampleRate ? transaction : null
             : transaction);
         return services;
     }
@@ -72,7 +72,7 @@ public static class ApmFilteringExtensions
     public static IApplicationBuilder AddApmSampleRateUrlFilter(this IApplicationBuilder builder, string path, int sampleRate)
     {
         builder.AddApmFilter(transaction => transaction.Name.Contains(path, StringComparison.CurrentCultureIgnoreCase)
-            ? Random.Shared.Next(100) <= sampleRate ? transaction : null
+            ? Random.Shared.Next(100) < sampleRate ? transaction : null
             : transaction);
         return builder;
     }
