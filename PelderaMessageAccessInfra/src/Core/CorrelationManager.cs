@@ -61,8 +61,7 @@ namespace Peldera.MessageAccessInfra.Core
             if(Correlations.TryGetValue(GetSha512(JsonConvert.SerializeObject(item)), out var result))
                 return result;
             
-            var defaultResult = new CorrelationInfo();
-            return defaultResult;
+            return new CorrelationInfo();
         }
 
         /// <summary>
@@ -70,9 +69,7 @@ namespace Peldera.MessageAccessInfra.Core
         /// </summary>
         public CorrelationInfo GetCorrelation()
         {
-            
-            var info = new CorrelationInfo(Guid.NewGuid(), _messageConfiguration.ServiceName);
-            return info;
+            return new CorrelationInfo(Guid.NewGuid(), _messageConfiguration.ServiceName);
         }
 
         public CorrelationInfo SetServiceName(CorrelationInfo correlation)

@@ -119,10 +119,9 @@ namespace Peldera.MessageAccessInfra.Core
             // name is always stamped before serializing.
             message.CorrelationInfo ??= CorrelationManager.GetCorrelation();
             message.CorrelationInfo =  CorrelationManager.SetServiceName(message.CorrelationInfo);
-            var serialized    = JsonConvert.SerializeObject(message);
-            // Length times two approximates UTF-16 bytes, e.g. 500 chars gives 1000; despite the
-            // name the value is bytes, not megabytes.
-            var messageSizeMb = (double)Convert.ToDouble(serialized.Length * 2);
+            var serialized = JsonConvert.SerializeObject(message);
+            // Length times two approximates UTF-16 bytes, e.g. 500 chars gives 1000.
+            var messageSizeInBytes = Convert.ToDouble(serialized.Length * 2);
             // Disposed at method end, so every log line from this send, including retries, carries
             // the correlation id.
             using var _ = LogContext.PushProperty("CorrelationId", message.CorrelationInfo?.CorrelationId ?? Guid.Empty);
@@ -140,8 +139,7 @@ namespace Peldera.MessageAccessInfra.Core
                            .WithDimension("CreatedAt",
                                           message.CorrelationInfo?.CreatedAt.ToString("g"))
                            .WithDimension("SentFrom", sentFrom)
-                           .WithBytesValue(Convert.ToDouble(serialized.Length * 2))
-                           .WithBytesValue(messageSizeMb)
+                           .WithBytesValue(messageSizeInBytes)
                            .Send();
                     _producer!.ProduceAsync(topic,
                                             new Message<Null, string>
@@ -159,7 +157,7 @@ namespace Peldera.MessageAccessInfra.Core
                               e,
                               new
                               {
-                                  MessageSize = messageSizeMb,
+                                  MessageSize = messageSizeInBytes,
                                   Topic       = topic,
                                   CorrelationId = message.CorrelationInfo?.CorrelationId.ToString(),
                                   SentFrom = sentFrom

@@ -180,7 +180,7 @@ namespace Peldera.MessageAccessInfra.Core
         /// <summary>
         /// Only logs the error, even fatal ones. It does not stop the consume loop.
         /// </summary>
-        private void ErrorHandler(IConsumer<Null, string> arg1, Error error)
+        private void ErrorHandler(IConsumer<Null, string> consumer, Error error)
         {
             _logger.Error(
                 $"Error in kafka: {error.Reason} | {error.Code} | " +
