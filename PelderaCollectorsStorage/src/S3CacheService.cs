@@ -148,8 +148,8 @@ namespace Peldera.Collectors.Storage
                 CannedACL = S3CannedACL.Private,
             };
             // The transfer utility is created per upload and not disposed here.
-            TransferUtility directoryTransferUtility = new TransferUtility(this._amazonS3Client);
-            await directoryTransferUtility.UploadAsync(request, cancellationToken);
+            TransferUtility transferUtility = new TransferUtility(this._amazonS3Client);
+            await transferUtility.UploadAsync(request, cancellationToken);
         }
 
         private async Task<bool> ExistsAsync(string bucket, string key, CancellationToken cancellationToken)

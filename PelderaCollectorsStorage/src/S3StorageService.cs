@@ -214,8 +214,8 @@ namespace Peldera.Collectors.Storage
                     await DeleteFileAsync(request.Key, bucketName, cancellationToken);
                 }
 
-                using var directoryTransferUtility = new TransferUtility(_amazonS3Client);
-                await directoryTransferUtility.UploadAsync(request, cancellationToken);
+                using var transferUtility = new TransferUtility(_amazonS3Client);
+                await transferUtility.UploadAsync(request, cancellationToken);
             }
             catch (Exception ex)
             {
@@ -349,7 +349,7 @@ namespace Peldera.Collectors.Storage
                 // now.
                 var expirationPeriod = TimeSpan.FromMinutes(validityPeriod);
                 // Signing happens locally and does not check that the object exists.
-                string generatePreSignedUrlRequest = _amazonS3Client.GetPreSignedURL(
+                string preSignedUrl = _amazonS3Client.GetPreSignedURL(
                     new GetPreSignedUrlRequest
                     {
                         BucketName = bucketName,
@@ -358,7 +358,7 @@ namespace Peldera.Collectors.Storage
                         Expires = DateTime.Now.Add(expirationPeriod),
                     });
 
-                return Task.FromResult(generatePreSignedUrlRequest);
+                return Task.FromResult(preSignedUrl);
             }
             catch (Exception ex)
             {
@@ -380,7 +380,7 @@ namespace Peldera.Collectors.Storage
                 string relativePath = ExtractRelativePathFromLink(fileUrl);
 
                 var expirationPeriod = TimeSpan.FromMinutes(validityPeriod);
-                string generatePreSignedUrlRequest = _amazonS3Client.GetPreSignedURL(
+                string preSignedUrl = _amazonS3Client.GetPreSignedURL(
                     new GetPreSignedUrlRequest
                     {
                         BucketName = bucketName,
@@ -390,7 +390,7 @@ namespace Peldera.Collectors.Storage
                         Expires = DateTime.Now.Add(expirationPeriod),
                     });
 
-                return Task.FromResult(generatePreSignedUrlRequest);
+                return Task.FromResult(preSignedUrl);
             }
             catch (Exception ex)
             {

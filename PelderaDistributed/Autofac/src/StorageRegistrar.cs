@@ -22,21 +22,21 @@ namespace Peldera.Distributed.Autofac
 
             builder.Register<IStorageClient>((context, _) =>
             {
-                var logger = context.Resolve<ILoggerFactory>();
+                var loggerFactory = context.Resolve<ILoggerFactory>();
 
                 // Prefer Minio if registered — otherwise fall back to AWS S3
                 var minioClient = context.ResolveOptional<Minio.IMinioClient>();
                 if (minioClient != null)
                 {
                     var minioOptions = new MinioStorageOptions(storageConfiguration.BucketName, "");
-                    return new MinioStorageClient(logger.CreateLogger<MinioStorageClient>(), minioClient, minioOptions);
+                    return new MinioStorageClient(loggerFactory.CreateLogger<MinioStorageClient>(), minioClient, minioOptions);
                 }
 
                 var s3Client = context.ResolveOptional<Amazon.S3.IAmazonS3>();
                 if (s3Client != null)
                 {
                     var s3Options = new S3StorageOptions(storageConfiguration.BucketName, "", 100);
-                    return new S3StorageClient(logger.CreateLogger<S3StorageClient>(), s3Client, s3Options);
+                    return new S3StorageClient(loggerFactory.CreateLogger<S3StorageClient>(), s3Client, s3Options);
                 }
 
                 // Thrown on first resolve, not at container build, because the client lookup
