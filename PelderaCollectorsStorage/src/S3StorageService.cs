@@ -152,8 +152,7 @@ namespace Peldera.Collectors.Storage
         /// <returns></returns>
         public async Task<bool> ExistAsync(string relativePath, string bucketName, CancellationToken cancellationToken = default)
         {
-            // A network-level failure while reading metadata also counts as "does not exist",
-            // since the helper returns null for it.
+            // Only a 404 counts as "does not exist"; other failures are thrown by the helper.
             return (await GetFileMetadataAsync(relativePath, bucketName, cancellationToken)) != null;
         }
 
