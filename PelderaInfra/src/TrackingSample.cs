@@ -20,11 +20,11 @@ public sealed class TrackingSample
 
     public int TimeFromStartMillisecond => (int)TimeFromStart.TotalMilliseconds;
 
-    public TrackingSample(string sampleName, TimeSpan sampleSampleInterval, DateTime startTime)
+    public TrackingSample(string sampleName, TimeSpan sampleInterval, DateTime startTime)
     {
         SampleTaken = DateTime.UtcNow;
         Name = sampleName;
-        SampleInterval = sampleSampleInterval;
+        SampleInterval = sampleInterval;
         // startTime should be UTC too, or the offset from start is skewed by the local zone
         // offset.
         TimeFromStart = SampleTaken - startTime;

@@ -26,12 +26,12 @@ public static class ApmFilteringExtensions
         return services;
     }
     
-    public static IServiceCollection AddApmUrlFilter(this IServiceCollection builder, string path)
+    public static IServiceCollection AddApmUrlFilter(this IServiceCollection services, string path)
     {
         // Returning null drops the transaction; any request whose path contains the text, ignoring
         // case, is dropped.
-        builder.AddApmFilter(transaction => transaction.Context.Request?.Url?.PathName?.Contains(path, StringComparison.CurrentCultureIgnoreCase) == true ? null : transaction);
-        return builder;
+        services.AddApmFilter(transaction => transaction.Context.Request?.Url?.PathName?.Contains(path, StringComparison.CurrentCultureIgnoreCase) == true ? null : transaction);
+        return services;
     }
         
     public static IServiceCollection AddApmSampleRateUrlFilter(this IServiceCollection services, string path, int sampleRate)
