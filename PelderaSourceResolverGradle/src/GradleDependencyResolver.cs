@@ -249,53 +249,40 @@ namespace Peldera.SourceResolver.Gradle
             GradleResolveOptions resolveOptions,
             Dictionary<string, string> originalContentOfFiles)
         {
-            try
+            // Module and properties files are captured before the fallback generator
+            // overwrites them, so ResolveDependencies restores them when the resolution ends.
+            await KeepModuleFiles(originalContentOfFiles, projectDirectory, resolveOptions.Modules);
+            await KeepPropertiesFile(originalContentOfFiles, projectDirectory);
+            var results = new List<DependencyResolutionResult>();
+            // The Maven path is skipped for Android projects even when the flag is on; they
+            // use the generated Gradle project instead.
+            if (_featureFlags.MavenTemplateEnabled && !await _fallbackService.IsAndroidProject(workingDirectory))
             {
-                // Module and properties files are captured before the fallback generator
-                // overwrites them, so the finally block below can restore them.
-                await KeepModuleFiles(originalContentOfFiles, projectDirectory, resolveOptions.Modules);
-                await KeepPropertiesFile(originalContentOfFiles, projectDirectory);
-                var results = new List<DependencyResolutionResult>();
-                // The Maven path is skipped for Android projects even when the flag is on; they
-                // use the generated Gradle project instead.
-                if (_featureFlags.MavenTemplateEnabled && !await _fallbackService.IsAndroidProject(workingDirectory))
+                await _fallbackService.GenerateFallbackMaven(projectDirectory, workingDirectory, resolveOptions.Modules);
+                var result = await GetMavenApiResults(workingDirectory, resolveOptions.MainGradle);
+                results.Add(result);
+                foreach (var module in resolveOptions.Modules)
                 {
-                    await _fallbackService.GenerateFallbackMaven(projectDirectory, workingDirectory, resolveOptions.Modules);
-                    var result = await GetMavenApiResults(workingDirectory, resolveOptions.MainGradle);
-                    results.Add(result);
-                    foreach (var module in resolveOptions.Modules)
-                    {
-                        // A module's working directory is its manifest's directory under the
-                        // project root; a manifest with no directory part resolves to the project
-                        // root.
-                        var moduleWorkingDir = _fileSystem.Path.Combine(projectDirectory, _fileSystem.Path.GetDirectoryName(module.ManifestFile) ?? string.Empty);
-                        var moduleResult = await GetMavenApiResults(moduleWorkingDir, module.ManifestFile);
-                        results.Add(moduleResult);
-                    }
+                    // A module's working directory is its manifest's directory under the
+                    // project root; a manifest with no directory part resolves to the project
+                    // root.
+                    var moduleWorkingDir = _fileSystem.Path.Combine(projectDirectory, _fileSystem.Path.GetDirectoryName(module.ManifestFile) ?? string.Empty);
+                    var moduleResult = await GetMavenApiResults(moduleWorkingDir, module.ManifestFile);
+                    results.Add(moduleResult);
                 }
-                else
-                {
-                    await _fallbackService.GenerateFallbackProject(projectDirectory, workingDirectory, resolveOptions.Modules);
-                    // Re-enters GenerateDependencyTree with isFallback set, so a failure in the
-                    // generated project is not retried.
-                    results = (await GenerateDependencyTree(projectDirectory, workingDirectory, relativeFilePath, resolveOptions, originalContentOfFiles, isFallback: true)).ToList();
-                    // Everything from a generated project is marked partial, even modules that
-                    // resolved fully.
-                    results.ForEach(x => x.DependencyResolverStatus = DependencyResolverStatus.PartialResult);
-                }
-
-                return results;
             }
-            finally
+            else
             {
-                var filesTasks = new List<Task>();
-                foreach ((string filePath, string originalFile) in originalContentOfFiles)
-                {
-                    filesTasks.Add(_fileSystem.WriteFileAsync(filePath, originalFile, _cancellationToken.CombinedCancellationToken));
-                }
-
-                await Task.WhenAll(filesTasks);
+                await _fallbackService.GenerateFallbackProject(projectDirectory, workingDirectory, resolveOptions.Modules);
+                // Re-enters GenerateDependencyTree with isFallback set, so a failure in the
+                // generated project is not retried.
+                results = (await GenerateDependencyTree(projectDirectory, workingDirectory, relativeFilePath, resolveOptions, originalContentOfFiles, isFallback: true)).ToList();
+                // Everything from a generated project is marked partial, even modules that
+                // resolved fully.
+                results.ForEach(x => x.DependencyResolverStatus = DependencyResolverStatus.PartialResult);
             }
+
+            return results;
         }
 
         private async Task<DependencyResolutionResult> GetMavenApiResults(string workingDirectory, string manifest)
